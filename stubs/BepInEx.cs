@@ -34,14 +34,7 @@ namespace BepInEx
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
 
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-
-        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency)
-        {
-            DependencyGUID = guid;
-            Flags = flags;
-        }
+        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) { }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -64,7 +57,6 @@ namespace BepInEx.Bootstrap
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; set; }
-        public BaseUnityPlugin Instance { get; set; }
     }
 
     public static class Chainloader
@@ -79,9 +71,7 @@ namespace BepInEx.Bootstrap
             if (manager == null) manager = new GameObject("BepInEx_Manager");
             var info = new PluginInfo { Metadata = typeof(T).GetCustomAttribute<BepInPlugin>() };
             PluginInfos[info.Metadata.GUID] = info;
-            var plugin = manager.AddComponent<T>();
-            info.Instance = plugin;
-            return plugin;
+            return manager.AddComponent<T>();
         }
     }
 }
