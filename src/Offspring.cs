@@ -32,7 +32,7 @@ namespace ReefLevels
         private static HashSet<string> species;
         private static float[][] rows;    // normalized, computed once
         /// <summary>
-        /// Set only between Procreate's prefix and postfix; outside that window the SetLevel prefix
+        /// Set only between Procreate's prefix and finalizer; outside that window the SetLevel prefix
         /// does nothing.
         /// </summary>
         private static Character mother;
@@ -136,9 +136,9 @@ namespace ReefLevels
             }
 
             /// <summary>
-            /// Cleared so SetLevel calls outside Procreate are ignored.
+            /// Cleared, even when Procreate throws, so SetLevel calls outside Procreate are ignored.
             /// </summary>
-            private static void Postfix() { mother = null; sireLevel = -1; }
+            private static void Finalizer() { mother = null; sireLevel = -1; }
         }
 
         // Rolls the newborn's level. Runs only inside Procreate on the owner's
@@ -185,7 +185,8 @@ namespace ReefLevels
                     int star = Math.Max(0, Math.Min(cap, a + draw));
                     level = star + 1;
                     z.Set("ReefLevels.level", level);
-                    ReefLevelsPlugin.Log.LogInfo("ReefLevels: " + name + " born at " + star + " star(s) (parents " + m + "/" + (sireLevel > 0 ? s.ToString() : "?") + ", base " + a + ", draw " + (draw >= 0 ? "+" : "") + draw + ", top " + cap
+                    if (ReefLevelsPlugin.LogRolls.Value)
+                        ReefLevelsPlugin.Log.LogInfo("ReefLevels: " + name + " born at " + star + " star(s) (parents " + m + "/" + (sireLevel > 0 ? s.ToString() : "?") + ", base " + a + ", draw " + (draw >= 0 ? "+" : "") + draw + ", top " + cap
                         + ", row " + row[0].ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + "/" + row[1].ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + "/" + row[2].ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + "/" + row[3].ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + "/" + row[4].ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + ")");
                 }
                 catch (Exception e) { ReefLevelsPlugin.Log.LogWarning("Character.SetLevel(breed): " + e.GetType().Name + ": " + e.Message); }

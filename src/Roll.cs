@@ -122,24 +122,24 @@ namespace ReefLevels
             new[] { typeof(SpawnSystem.SpawnData), typeof(Vector3), typeof(bool) })]
         internal static class SpawnSystemSpawn
         {
-            // Prefix and postfix pair up so nested spawns count correctly; a spawn that throws
-            // skips the postfix and leaves the count raised.
+            // Prefix and finalizer pair up so nested spawns count correctly; the finalizer also
+            // runs when a spawn throws, so the count never stays raised.
             static void Prefix() { Spawning++; }
-            static void Postfix() { Spawning--; }
+            static void Finalizer() { Spawning--; }
         }
 
         [HarmonyPatch(typeof(CreatureSpawner), "Spawn", new Type[0])]
         internal static class CreatureSpawnerSpawn
         {
             static void Prefix() { Spawning++; }
-            static void Postfix() { Spawning--; }
+            static void Finalizer() { Spawning--; }
         }
 
         [HarmonyPatch(typeof(SpawnArea), "SpawnOne", new Type[0])]
         internal static class SpawnAreaSpawnOne
         {
             static void Prefix() { Spawning++; }
-            static void Postfix() { Spawning--; }
+            static void Finalizer() { Spawning--; }
         }
 
         // ---- the roll, and the level it must fix. -------------------------

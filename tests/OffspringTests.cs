@@ -39,7 +39,26 @@ namespace ReefLevels.Tests
         public void A_newborn_of_a_tamed_pair_draws_its_stars_around_its_parents_average()
         {
             ReefLevelsPlugin.BreedingRows[2].Value = "0,0,0,0,5";
-            Assert.Equal(4, Born(3, 4));
+            string log = Captured(() => Assert.Equal(4, Born(3, 4)));
+            Assert.DoesNotContain("born at", log);
+        }
+
+        [Fact]
+        public void A_newborn_made_outside_procreation_keeps_its_level_even_after_a_procreation_that_threw()
+        {
+            ReefLevelsPlugin.BreedingRows[0].Value = "0,0,0,0,1";
+            ZNetView.m_initZDO = new ZDO();
+            ZNetView.m_initZDO.Set("pregnant", 1);
+            Character boar = Make("Boar");
+            boar.m_tamed = true;
+            Procreation procreation = boar.GetComponent<Procreation>();
+            procreation.m_offspring = null;
+            Assert.ThrowsAny<System.Exception>(procreation.Procreate);
+
+            Character piggy = Make("Boar_piggy");
+            piggy.SetLevel(1);
+
+            Assert.Equal(1, piggy.GetLevel());
         }
 
         [Fact]

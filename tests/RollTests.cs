@@ -73,6 +73,7 @@ namespace ReefLevels.Tests
         [InlineData("boss", null)]
         [InlineData("another client's", null)]
         [InlineData("outside a spawn", null)]
+        [InlineData("outside a spawn, after one that threw", null)]
         [InlineData("rolled", Roll.KeyRolled)]
         [InlineData("CreatureLevelControl's", Roll.CllcEffect)]
         [InlineData("CreatureLevelControl-infused", Roll.CllcInfusion)]
@@ -88,8 +89,9 @@ namespace ReefLevels.Tests
                 ZNetView.m_initZDO.Set(zdoKey, 0);
             }
 
-            Character c = gate == "outside a spawn" ? Make(prefab) : Spawn(prefab, level: 3);
-            if (gate == "outside a spawn") c.SetLevel(3);
+            if (gate.EndsWith("threw")) Assert.ThrowsAny<System.Exception>(() => Spawn("no such prefab"));
+            Character c = gate.StartsWith("outside") ? Make(prefab) : Spawn(prefab, level: 3);
+            if (gate.StartsWith("outside")) c.SetLevel(3);
 
             Assert.Equal(3, c.GetLevel());
             Assert.Equal(-1, Zdo(c).GetInt(Roll.KeyLevel, -1));
