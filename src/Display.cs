@@ -125,7 +125,7 @@ namespace ReefLevels
                         }
                         if (!showInfusion) continue;
                         int inf = Infusion.Of(c);
-                        if (inf == 0) continue;
+                        if (inf == Infusion.None) continue;
                         var label = nameField.GetValue(hud) as TextMeshProUGUI;
                         if (label == null) continue;
                         string prefix = Infusion.Names[inf] + "-Infused ";

@@ -54,10 +54,10 @@ namespace ReefLevels
             ZNetView nv = NView(c);
             if (nv == null || !nv.IsValid()) return None;
             ZDO z = nv.GetZDO();
-            int v = z.GetInt("ReefLevels.infusion", -1);
+            int v = z.GetInt(Roll.KeyInfusion, -1);
             // The second key is read only when the first is unset; a value outside 0..6 counts as
             // None.
-            if (v == -1) v = z.GetInt("CL&LC infusion", -1);
+            if (v == -1) v = z.GetInt(Roll.CllcInfusion, -1);
             return v >= 0 && v <= 6 ? v : None;
         }
 

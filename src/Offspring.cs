@@ -184,7 +184,7 @@ namespace ReefLevels
                     }
                     int star = Math.Max(0, Math.Min(cap, a + draw));
                     level = star + 1;
-                    z.Set("ReefLevels.level", level);
+                    z.Set(Roll.KeyLevel, level);
                     if (ReefLevelsPlugin.LogRolls.Value)
                         ReefLevelsPlugin.Log.LogInfo("ReefLevels: " + name + " born at " + star + " star(s) (parents " + m + "/" + (sireLevel > 0 ? s.ToString() : "?") + ", base " + a + ", draw " + (draw >= 0 ? "+" : "") + draw + ", top " + cap
                         + ", row " + row[0].ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + "/" + row[1].ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + "/" + row[2].ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + "/" + row[3].ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + "/" + row[4].ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + ")");

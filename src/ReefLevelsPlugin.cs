@@ -174,7 +174,7 @@ namespace ReefLevels
 
             BreedingEnabled = Config.Bind("Breeding", "Enabled", true,
                 Admin("true = a tamed creature's newborn is born with stars DRAWN around its parents' (fewer, the same, or more) instead of inheriting its mother's level."));
-            BreedingSpecies = Config.Bind("Breeding", "Species", "Boar_piggy,Wolf_cub,Lox_calf,Hen_chick,Asksvin_hatchling",
+            BreedingSpecies = Config.Bind("Breeding", "Species", Offspring.DefaultSpecies,
                 Admin("Newborn prefabs the draw applies to, comma-separated. A species absent from this list breeds vanilla (the newborn inherits its mother's level)."));
             // The breeding species list and rows are cached by Offspring; changing either setting
             // drops that cache so the next birth reads the new values.
