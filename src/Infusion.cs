@@ -215,18 +215,18 @@ namespace ReefLevels
                 Vector3 center = c.GetCenterPoint();
                 var prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("vfx_blob_attack") : null;
                 if (prefab != null) UnityEngine.Object.Instantiate(prefab, center, Quaternion.identity);
-                float half = c.GetMaxHealth() / 3f;
+                float third = c.GetMaxHealth() / 3f;
                 List<Player> all = Player.GetAllPlayers();
                 if (all == null) return;
                 foreach (Player p in all)
                 {
                     if (p == null || Vector3.Distance(p.transform.position, center) > 4f) continue;
                     float armor = p.GetBodyArmor();
-                    float dmg = half;
+                    float dmg = third;
                     // The poison grows with body armor. For 300 max health (base 100): armor 10
                     // gives 110, armor 40 gives 140, armor 100 gives 200.
                     if (armor > dmg / 4f) dmg = Mathf.Sqrt(4f * armor * dmg);
-                    if (armor < dmg / 2f) dmg = half + armor;
+                    if (armor < dmg / 2f) dmg = third + armor;
                     HitData hit = new HitData();
                     hit.m_damage.m_poison = dmg;
                     hit.m_point = p.GetCenterPoint();

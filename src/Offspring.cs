@@ -94,14 +94,14 @@ namespace ReefLevels
                     if (mother == null || nv == null || !nv.IsValid() || !nv.IsOwner()) return;
                     // The sire's prefab name must match m_seperatePartner, else
                     // m_myPrefab, else the mother's.
-                    GameObject sep = __instance.m_seperatePartner != null ? __instance.m_seperatePartner : myPrefabRef(__instance);
-                    string offspringName = sep != null ? sep.name : Roll.PrefabName(mother);
+                    GameObject sirePrefab = __instance.m_seperatePartner != null ? __instance.m_seperatePartner : myPrefabRef(__instance);
+                    string sireName = sirePrefab != null ? sirePrefab.name : Roll.PrefabName(mother);
                     float range = __instance.m_partnerCheckRange;
                     int best = -1;
                     foreach (Character c in Character.GetAllCharacters())
                     {
                         if (c == null || c == mother || !c.IsTamed()) continue;
-                        if (!string.Equals(Roll.PrefabName(c), offspringName, StringComparison.Ordinal)) continue;
+                        if (!string.Equals(Roll.PrefabName(c), sireName, StringComparison.Ordinal)) continue;
                         if (Vector3.Distance(c.transform.position, mother.transform.position) > range) continue;
                         if (c.GetLevel() > best) best = c.GetLevel();
                     }

@@ -127,7 +127,7 @@ namespace ReefLevels
                     new AcceptableValueRange<int>(0, 5)));
             // One default row per world level 0 to 5, five comma-separated percentages for 1 to 5
             // stars. Index 5 also serves world level 6, because DrawStars clamps the row to 0..5.
-            string[] WorldLevelPrefixes =
+            string[] DefaultChances =
             {
                 "10,2,0,0,0", "15,5,1,0,0", "18,8,2,0.3,0", "22,10,3,0.5,0.3", "25,12,5,1,0.5", "30,15,8,3,1",
             };
@@ -136,7 +136,7 @@ namespace ReefLevels
             for (int i = 0; i < 6; i++)
             {
                 StarChances[i] = Config.Bind("Levels", "Chances for stars at world level " + i,
-                    WorldLevelPrefixes[i],
+                    DefaultChances[i],
                     Admin($"Percentages for 1, 2, 3, 4 and 5 stars at world level {i} (= number of bosses defeated among the first six; 6 uses this row too). The rest is 0 stars."));
             }
             SizePerStar = Config.Bind("Levels", "Creature size increase per star", 0.1f,
