@@ -11,7 +11,7 @@ namespace ReefLevels
     // Harmony patches that only change what is drawn:
     //  1. LevelVisualization: pads m_levelSetups for levels beyond the list
     //     and scales the creature per star.
-    //  2. HudShow/HudUpdate: health-bar star rows (7 stars is the maximum)
+    //  2. HudShow/HudUpdate: health-bar star rows (level 7, with 6 stars, is the top row)
     //     and the infusion name prefix.
     internal static class Display
     {

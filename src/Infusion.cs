@@ -18,7 +18,7 @@ namespace ReefLevels
         private static bool inBurst;
 
         internal static readonly string[] Names = { "none", "Lightning", "Fire", "Frost", "Poison", "Chaos", "Spirit" };
-        // Order in config strings 2..7.
+        // The infusion of each InfusionChance setting, in config order.
         internal static readonly int[] ConfigOrder = { Fire, Frost, Poison, Lightning, Spirit, Chaos };
         private static readonly AccessTools.FieldRef<Character, ZNetView> nviewRef =
             AccessTools.FieldRefAccess<Character, ZNetView>("m_nview");

@@ -88,7 +88,7 @@ namespace ReefLevels
             harmony.PatchAll(typeof(Offspring.ProcreationMakePregnant));
             harmony.PatchAll(typeof(Offspring.ProcreationProcreate));
             harmony.PatchAll(typeof(Offspring.CharacterSetLevelBreed));
-         harmony.PatchAll(typeof(Infusion.CharacterSetLevel));
+            harmony.PatchAll(typeof(Infusion.CharacterSetLevel));
             harmony.PatchAll(typeof(Infusion.CharacterDamage));
             harmony.PatchAll(typeof(Infusion.CharacterOnDeath));
             harmony.PatchAll(typeof(Display.LevelVisualization));

@@ -113,7 +113,7 @@ namespace ReefLevels
             // and leaves it unchanged.
             C.SetLevel(Stars + 1);
             if (ReefLevelsPlugin.LogRolls.Value)
-                ReefLevelsPlugin.Log.LogInfo($"ReefLevels: {PrefabName(C)} wl={Level.ToString()} stars={Stars.ToString()} infusion={Infusion.Names[Infused]}");
+                ReefLevelsPlugin.Log.LogInfo($"ReefLevels: {PrefabName(C)} wl={Level} stars={Stars} infusion={Infusion.Names[Infused]}");
         }
 
         // ---- spawn recognition: vanilla. ----------------------------------
